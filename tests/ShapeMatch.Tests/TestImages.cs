@@ -1,3 +1,6 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using ProcessCore;
 
 namespace ShapeMatch.Tests;
@@ -43,4 +46,37 @@ internal static class TestImages
 
     public static ShapeImageArray Place(ShapeImageArray model, AffineMatrix2D pose, int width, int height) =>
         ProcessCoreNative.AffineTransImageCS(model, pose, width, height, AffineInterpolation.Linear, Background);
+
+    /// <summary>Saves a gray image as a PNG file and returns the path.</summary>
+    public static string Save(ShapeImageArray image, string path)
+    {
+        using var bitmap = new Bitmap(image.Width, image.Height, PixelFormat.Format24bppRgb);
+        var data = bitmap.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+        var row = new byte[image.Width * 3];
+        for (var y = 0; y < image.Height; y++)
+        {
+            for (var x = 0; x < row.Length; x++) row[x] = image.Data[y * image.Stride + x / 3];
+            Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
+        }
+        bitmap.UnlockBits(data);
+        bitmap.Save(path, ImageFormat.Png);
+        return path;
+    }
+
+    public static string TempDirectory()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ShapeMatchTests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>A folder with the training image first and a rotated, shifted copy second.</summary>
+    public static string SmokeImages()
+    {
+        var dir = TempDirectory();
+        var model = Shape(100, 90);
+        Save(model, Path.Combine(dir, "a-model.png"));
+        Save(Place(model, Pose(49.5, 44.5, 170, 110, 30), 320, 240), Path.Combine(dir, "b-rotated.png"));
+        return dir;
+    }
 }
