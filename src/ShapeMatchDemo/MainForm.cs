@@ -359,17 +359,20 @@ public sealed class MainForm : Form
         return new Bitmap(image);
     }
 
-    /// <summary>The region as 8-bit gray with packed rows (luma weights 0.299, 0.587, 0.114).</summary>
+    /// <summary>
+    /// The region as 8-bit gray with packed rows (luma weights 0.299, 0.587, 0.114). The whole
+    /// bitmap is locked because libgdiplus writes a locked sub-rectangle back at the origin.
+    /// </summary>
     private static ShapeImageArray Gray(Bitmap bitmap, Rectangle region)
     {
-        var data = bitmap.LockBits(region, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        var data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
         try
         {
             var row = new byte[region.Width * 4];
             var gray = new byte[region.Width * region.Height];
             for (var y = 0; y < region.Height; y++)
             {
-                Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                Marshal.Copy(data.Scan0 + (region.Y + y) * data.Stride + region.X * 4, row, 0, row.Length);
                 for (var x = 0; x < region.Width; x++)
                     gray[y * region.Width + x] = (byte)((row[4 * x + 2] * 299 + row[4 * x + 1] * 587 + row[4 * x] * 114) / 1000);
             }
