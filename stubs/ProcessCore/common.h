@@ -31,7 +31,8 @@ struct Model3D {
     std::vector<int> pixels;
     // Plane models keep their frame.
     bool isPlane = false;
-    Eigen::Vector3d normal, origin, xAxis, yAxis;
+    Eigen::Vector3d normal = Eigen::Vector3d::Zero(), origin = Eigen::Vector3d::Zero();
+    Eigen::Vector3d xAxis = Eigen::Vector3d::Zero(), yAxis = Eigen::Vector3d::Zero();
     double step = 0;
 };
 
@@ -54,3 +55,7 @@ int CheckView(const ShapeImageView* view);
 cv::Mat ViewMat(const ShapeImageView& view);
 int FindImage(const char* name, cv::Mat*& image);
 int FindModel(const char* name, Model3D*& model);
+
+// HomMat3D: 7 floats [tx, ty, tz, rx, ry, rz, 0], the rotation as a rotation vector (axis times angle).
+void ToHomMat3D(const Eigen::Matrix3d& rotation, const Eigen::Vector3d& translation, float* hom);
+void FromHomMat3D(const float* hom, Eigen::Matrix3d& rotation, Eigen::Vector3d& translation);
