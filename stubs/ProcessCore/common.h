@@ -55,6 +55,8 @@ int CheckView(const ShapeImageView* view);
 cv::Mat ViewMat(const ShapeImageView& view);
 int FindImage(const char* name, cv::Mat*& image);
 int FindModel(const char* name, Model3D*& model);
+// The points at indices with their pixel links and grid; triangles do not survive a selection.
+Model3D Subset(const Model3D& source, const std::vector<size_t>& indices);
 
 // HomMat3D: 7 floats [tx, ty, tz, rx, ry, rz, 0], the rotation as a rotation vector (axis times angle).
 void ToHomMat3D(const Eigen::Matrix3d& rotation, const Eigen::Vector3d& translation, float* hom);

@@ -45,21 +45,26 @@ int FileKind(const std::string& path) {
     return extension == ".pcd" ? 0 : extension == ".ply" ? 1 : -1;
 }
 
-// Keeps the points that pass, with their pixel links; triangles do not survive a selection.
 template <class Keep>
 Model3D Select(const Model3D& source, Keep keep) {
+    std::vector<size_t> indices;
+    for (size_t i = 0; i < source.points.size(); i++)
+        if (keep(source.points[i])) indices.push_back(i);
+    return Subset(source, indices);
+}
+
+}  // namespace
+
+Model3D Subset(const Model3D& source, const std::vector<size_t>& indices) {
     Model3D result;
     result.gridWidth = source.gridWidth;
     result.gridHeight = source.gridHeight;
-    for (size_t i = 0; i < source.points.size(); i++) {
-        if (!keep(source.points[i])) continue;
+    for (size_t i : indices) {
         result.points.push_back(source.points[i]);
         if (!source.pixels.empty()) result.pixels.push_back(source.pixels[i]);
     }
     return result;
 }
-
-}  // namespace
 
 void ToHomMat3D(const Eigen::Matrix3d& rotation, const Eigen::Vector3d& translation, float* hom) {
     Eigen::AngleAxisd axisAngle(rotation);

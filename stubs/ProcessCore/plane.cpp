@@ -49,14 +49,7 @@ PC_API int FitPlaneToObject3DModelRansac(const char* modelName, const char* outp
         auto [plane, inliers] = cloud.SegmentPlane(distanceThreshold, ransacN, maxIterations);
         if (inliers.empty()) return PC_FIT;
         WritePlane(plane.head<3>(), plane[3], planeCoefficients);
-        Model3D result;
-        result.gridWidth = model->gridWidth;
-        result.gridHeight = model->gridHeight;
-        for (size_t i : inliers) {
-            result.points.push_back(model->points[i]);
-            if (!model->pixels.empty()) result.pixels.push_back(model->pixels[i]);
-        }
-        Models()[outputName && *outputName ? outputName : modelName] = std::move(result);
+        Models()[outputName && *outputName ? outputName : modelName] = Subset(*model, inliers);
         return PC_OK;
     });
 }
