@@ -167,8 +167,10 @@ struct Matcher {
     const ShapeModel& model;
     const ShapeMatchOptions& o;
     std::vector<cv::Mat> gx, gy;
+    double modelRadius = 1;
 
     Matcher(const ShapeModel& m, const ShapeMatchOptions& options, const cv::Mat& smoothed) : model(m), o(options) {
+        for (const ShapePoint& p : model.levels[0]) modelRadius = std::max(modelRadius, (double)std::hypot(p.x, p.y));
         for (const cv::Mat& image : Pyramid(smoothed, (int)model.levels.size())) {
             cv::Mat x, y, magnitude;
             cv::Sobel(image, x, CV_32F, 1, 0, 3);
@@ -226,9 +228,7 @@ struct Matcher {
     }
 
     double AngleStep(int level) const {
-        double radius = 1;
-        for (const ShapePoint& p : model.levels[0]) radius = std::max(radius, (double)std::hypot(p.x, p.y));
-        double automatic = std::atan(1.0 / (radius * o.ScaleMax / (1 << level))) * 180 / CV_PI;
+        double automatic = std::atan(1.0 / (modelRadius * o.ScaleMax / (1 << level))) * 180 / CV_PI;
         return o.AngleStep > 0 ? std::max((double)o.AngleStep, level ? automatic : 0) : automatic;
     }
 
