@@ -52,13 +52,10 @@ namespace System.Runtime.InteropServices
 
 namespace System.Windows.Forms
 {
+    /// <summary>The value ApplicationConfiguration asks for, numbered as in .NET.</summary>
     internal enum HighDpiMode
     {
-        DpiUnaware,
-        SystemAware,
-        PerMonitor,
-        PerMonitorV2,
-        DpiUnawareGdiScaled
+        SystemAware = 1
     }
 
     internal static class ApplicationHighDpiExtensions
