@@ -240,7 +240,9 @@ struct Matcher {
         for (double a = o.AngleStart; full ? a < o.AngleStart + o.AngleRange - 1e-9 : a <= o.AngleStart + o.AngleRange + 1e-9;
              a += angleStep)
             angles.push_back(a);
-        for (double s = o.ScaleMin; s <= o.ScaleMax + 1e-6; s += o.ScaleStep) scales.push_back(s);
+        if (o.ScaleMax <= o.ScaleMin) scales.push_back(o.ScaleMin);
+        else
+            for (double s = o.ScaleMin; s <= o.ScaleMax + 1e-6; s += o.ScaleStep) scales.push_back(s);
 
         const cv::Mat& image = gx[top];
         cv::Mat best(image.size(), CV_64F, cv::Scalar(0));

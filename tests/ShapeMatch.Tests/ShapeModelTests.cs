@@ -48,6 +48,7 @@ public class ShapeModelTests
         var two = new ShapeImageArray(first.Data.Zip(second.Data, Math.Max).ToArray(), 360, 180);
         Assert.Equal(2, ProcessCoreNative.FindShapeModelsFromArrayCS(two, model, Options()).Length);
         Assert.Single(ProcessCoreNative.FindShapeModelsFromArrayCS(two, model, Options() with { MaxTargets = 1 }));
+        Assert.Single(ProcessCoreNative.FindShapeModelsFromArrayCS(first, model, Options() with { ScaleStep = 0 }));
 
         var inverted = new ShapeImageArray(first.Data.Select(v => (byte)(255 - v)).ToArray(), 360, 180);
         Assert.Empty(ProcessCoreNative.FindShapeModelsFromArrayCS(inverted, model, Options() with { UsePolarity = 1 }));
