@@ -124,9 +124,14 @@ PC_API int TriangulateObject3DModelWithGrid(const char* modelName, int width, in
         Model3D* model = nullptr;
         if (!outputModelName) return PC_NULL;
         if (int code = FindModel(modelName, model)) return code;
-        if (model->gridWidth != width || model->gridHeight != height || width <= 0 || stride < 1) return PC_INVALID;
+        // A model without a depth-map grid (read from a file) is that grid in row order when its
+        // point count is width x height; a point that is not finite is a hole.
+        bool grid = model->gridWidth == width && model->gridHeight == height;
+        bool rows = !model->gridWidth && model->points.size() == size_t(width) * height;
+        if (!(grid || rows) || width <= 0 || stride < 1) return PC_INVALID;
         std::vector<int> index(size_t(width) * height, -1);
-        for (size_t i = 0; i < model->pixels.size(); i++) index[model->pixels[i]] = (int)i;
+        for (size_t i = 0; i < model->points.size(); i++)
+            if (model->points[i].allFinite()) index[grid ? model->pixels[i] : i] = (int)i;
         Model3D result = *model;
         result.triangles.clear();
         auto at = [&](int x, int y) { return index[size_t(y) * width + x]; };
@@ -147,20 +152,23 @@ PC_API int ProjectObject3DModelToPlane(const char* modelName, const char* planeM
         Model3D *model = nullptr, *plane = nullptr;
         if (int code = FindModel(modelName, model)) return code;
         if (int code = FindPlane(planeModelName, plane)) return code;
-        if (model->points.empty()) return PC_EMPTY;
         if (std::isnan(invalid)) invalid = -0.01f;
         std::vector<Eigen::Vector3d> local;
         Eigen::Vector3d low = Eigen::Vector3d::Constant(std::numeric_limits<double>::max()), high = -low;
         for (const auto& p : model->points) {
+            if (!p.allFinite()) continue;
             local.push_back(ToPlane(*plane, p));
             low = low.cwiseMin(local.back());
             high = high.cwiseMax(local.back());
         }
+        if (local.empty()) return PC_EMPTY;
         double step = plane->step;
         int cols = int((high.x() - low.x()) / step) + 1, rows = int((high.y() - low.y()) / step) + 1;
         if (double(cols) * rows > kMaxPixels) return PC_INVALID;
         cv::Mat depth(rows, cols, CV_32F, cv::Scalar(-std::numeric_limits<float>::infinity()));
         for (const auto& q : local) {
+            // A point at positive Z in the plane's frame is invalid.
+            if (q.z() > 0) continue;
             int c = std::min(cols - 1, int(std::lround((q.x() - low.x()) / step)));
             int r = std::min(rows - 1, int(std::lround((q.y() - low.y()) / step)));
             depth.at<float>(r, c) = std::max(depth.at<float>(r, c), float(q.z()));
@@ -197,7 +205,8 @@ PC_API int ProjectObject3DModelToPlaneWithRay(const char* modelName, const char*
                 low = low.cwiseMin(local[t[k]]);
                 high = high.cwiseMax(local[t[k]]);
             }
-        int cols = int((high.x() - low.x()) / xStep) + 1, rows = int((high.y() - low.y()) / yStep) + 1;
+        int cols = int(std::lround((high.x() - low.x()) / xStep)) + 1;
+        int rows = int(std::lround((high.y() - low.y()) / yStep)) + 1;
         if (double(cols) * rows > kMaxPixels) return PC_INVALID;
         cv::Mat depth(rows, cols, CV_32F, cv::Scalar(-std::numeric_limits<float>::infinity()));
         const Eigen::Vector3d direction = Eigen::Vector3d::UnitZ();
@@ -222,6 +231,7 @@ PC_API int ProjectObject3DModelToPlaneWithRay(const char* modelName, const char*
                     double v = direction.dot(q) / a;
                     if (v < -1e-9 || u + v > 1 + 1e-9) continue;
                     float z = float(e2.dot(q) / a);
+                    if (z > 0) continue;
                     depth.at<float>(r, c) = std::max(depth.at<float>(r, c), z);
                 }
         }

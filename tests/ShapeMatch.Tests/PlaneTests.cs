@@ -76,11 +76,20 @@ public class PlaneTests
         ProcessCoreNative.CreateObject3DModelFromDepthMapCS(depth, 4, 3, "holed", Unit);
         ProcessCoreNative.TriangulateObject3DModelWithGridCS("holed", 4, 3, "holed mesh");
         Assert.Equal(6, TriangleCount("holed mesh"));
+
+        // A file cloud of width x height points is the grid in row order; its NaN point is a hole.
+        var pcd = Path.Combine(TestImages.TempDirectory(), "organized.pcd");
+        File.WriteAllLines(pcd, new[] { "VERSION 0.7", "FIELDS x y z", "SIZE 4 4 4", "TYPE F F F", "COUNT 1 1 1",
+            "WIDTH 4", "HEIGHT 3", "VIEWPOINT 0 0 0 1 0 0 0", "POINTS 12", "DATA ascii" }
+            .Concat(Enumerable.Range(0, 12).Select(i => i == 5 ? "nan nan nan" : $"{i % 4} {i / 4} 1")));
+        ProcessCoreNative.ReadObject3DModelFromFileCS(pcd, "organized");
+        ProcessCoreNative.TriangulateObject3DModelWithGridCS("organized", 4, 3, "organized mesh");
+        Assert.Equal(6, TriangleCount("organized mesh"));
         Assert.Equal(-3, Assert.Throws<ProcessCoreException>(() => ProcessCoreNative.TriangulateObject3DModelWithGridCS("full", 3, 4, "x")).ErrorCode);
     }
 
     [Fact]
-    public void ProjectionsGiveHeightsAboveThePlane()
+    public void ProjectionsKeepHeightsNotAboveThePlane()
     {
         ProcessCoreNative.CreatePlaneModelFromCoefficientsCS([0.3, 0, -1, 2], "tilted", [0, 0, 10, 10]);
         ProcessCoreNative.ProjectObject3DModelToPlaneCS("tilted", "tilted", "tilted depth", "tilted x", null, -5);
@@ -91,15 +100,31 @@ public class PlaneTests
         Assert.All(valid, v => Assert.InRange(v, -1e-4, 1e-4));
         Assert.True(ProcessCoreNative.GetImagePixelValueCS("tilted x", 1, 0) > ProcessCoreNative.GetImagePixelValueCS("tilted x", 0, 0));
 
-        // Two levels, z = 1 for x < 4 and z = 3 from x = 4, over the plane z = 0.
-        var levels = Enumerable.Range(0, 24).Select(i => i % 8 < 4 ? 1f : 3f).ToArray();
+        // A point at positive plane Z is invalid, even where it is above a valid one.
+        ProcessCoreNative.CreatePlaneModelFromCoefficientsCS([0, 0, 1, 0], "ground", [0, 0, 7, 2]);
+        Create("below and above", [0, 0, -1, 0, 0, 2, 1, 0, 3]);
+        ProcessCoreNative.ProjectObject3DModelToPlaneCS("below and above", "ground", "signed depth");
+        ProcessCoreNative.GetImageInfoCS("signed depth", out width, out _, out _, out _);
+        Assert.Equal(-1, ProcessCoreNative.GetImagePixelValueCS("signed depth", 0, 0));
+        Assert.Equal(-0.01f, ProcessCoreNative.GetImagePixelValueCS("signed depth", width - 1, 0));
+
+        // Two levels, z = -1 for x < 4 and z = 3 (invalid) from x = 4, over the plane z = 0.
+        var levels = Enumerable.Range(0, 24).Select(i => i % 8 < 4 ? -1f : 3f).ToArray();
         ProcessCoreNative.CreateObject3DModelFromDepthMapCS(levels, 8, 3, "steps", Unit);
         ProcessCoreNative.TriangulateObject3DModelWithGridCS("steps", 8, 3, "steps mesh");
-        ProcessCoreNative.CreatePlaneModelFromCoefficientsCS([0, 0, 1, 0], "ground", [0, 0, 7, 2]);
         var (x, y) = ProcessCoreNative.ProjectObject3DModelToPlaneWithRayCS("steps mesh", "ground", "steps depth", 0.5f, 0.5f);
         Assert.Equal((-3.5, -1.0), (x, y));
-        Assert.Equal(1, ProcessCoreNative.GetImagePixelValueCS("steps depth", 2, 2), 4);
-        Assert.Equal(3, ProcessCoreNative.GetImagePixelValueCS("steps depth", 13, 2), 4);
+        Assert.Equal(-1, ProcessCoreNative.GetImagePixelValueCS("steps depth", 2, 2), 4);
+        Assert.Equal(-0.01f, ProcessCoreNative.GetImagePixelValueCS("steps depth", 13, 2));
+
+        // A range of a whole number of steps keeps its last row and column.
+        var centred = new PointCloudContext { XResolution = 1, YResolution = 1, ZResolution = 1, XOffset = -1, YOffset = -0.5f };
+        ProcessCoreNative.CreateObject3DModelFromDepthMapCS(Enumerable.Repeat(-1f, 6).ToArray(), 3, 2, "span", centred);
+        ProcessCoreNative.TriangulateObject3DModelWithGridCS("span", 3, 2, "span mesh");
+        ProcessCoreNative.CreatePlaneModelFromCoefficientsCS([0, 0, 1, 0], "centred", [-1, -0.5f, 1, 0.5f]);
+        ProcessCoreNative.ProjectObject3DModelToPlaneWithRayCS("span mesh", "centred", "span depth", 0.05f, 0.05f);
+        ProcessCoreNative.GetImageInfoCS("span depth", out width, out var height, out _, out _);
+        Assert.Equal((41, 21), (width, height));
         Assert.Equal(-3, Assert.Throws<ProcessCoreException>(() =>
             ProcessCoreNative.ProjectObject3DModelToPlaneWithRayCS("steps", "ground", "x")).ErrorCode);
     }
