@@ -8,10 +8,17 @@
 #include <open3d/geometry/TriangleMesh.h>
 #include <open3d/io/PointCloudIO.h>
 #include <open3d/io/TriangleMeshIO.h>
+#include <open3d/utility/Logging.h>
 
 #include "common.h"
 
 namespace {
+
+// Open3D's own messages stay below errors, out of the caller's output.
+const bool kQuietOpen3D = [] {
+    open3d::utility::SetVerbosityLevel(open3d::utility::VerbosityLevel::Error);
+    return true;
+}();
 
 std::vector<Eigen::Vector3d>& Pool() {
     static std::vector<Eigen::Vector3d> pool;
