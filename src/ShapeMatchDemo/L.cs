@@ -26,8 +26,6 @@ public static class L
         ["未训练模型"] = "No model trained",
         ["模型点数：精细 {0}，粗略 {1}"] = "Model points: fine {0}, coarse {1}",
         ["结果：{0}"] = "Results: {0}",
-        ["耗时：-"] = "Time: -",
-        ["耗时：{0} ms"] = "Time: {0} ms",
         ["请先打开训练图像。"] = "Open a training image first.",
         ["请先训练模型。"] = "Train a model first.",
         ["请先打开搜索图像。"] = "Open a search image first.",

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.Runtime.InteropServices;
@@ -27,7 +26,7 @@ public sealed class MainForm : Form
     private readonly ToolStrip toolStrip = new() { Name = "toolStrip", GripStyle = ToolStripGripStyle.Hidden };
     private readonly ToolStripButton openTrainingButton = new(), trainButton = new(), openSearchButton = new(), findButton = new();
     private readonly StatusStrip statusStrip = new() { Name = "statusStrip" };
-    private readonly ToolStripStatusLabel nativeLabel = new(), modelLabel = new(), resultLabel = new(), timeLabel = new();
+    private readonly ToolStripStatusLabel nativeLabel = new(), modelLabel = new(), resultLabel = new();
     private readonly SplitContainer split = new() { Name = "split", Dock = DockStyle.Fill };
     private readonly GroupBox trainingGroup = new() { Name = "trainingGroup", Dock = DockStyle.Fill };
     private readonly GroupBox searchGroup = new() { Name = "searchGroup", Dock = DockStyle.Fill };
@@ -48,7 +47,6 @@ public sealed class MainForm : Form
     private Point contourOffset;
     private ShapeMatchResult[] results = [];
     private AffinePoint2D[][] resultContours = [];
-    private long? elapsedMilliseconds;
 
     public MainForm(string nativePath)
     {
@@ -58,7 +56,7 @@ public sealed class MainForm : Form
         StartPosition = FormStartPosition.CenterScreen;
 
         toolStrip.Items.AddRange([openTrainingButton, trainButton, new ToolStripSeparator(), openSearchButton, findButton]);
-        statusStrip.Items.AddRange([nativeLabel, modelLabel, resultLabel, timeLabel]);
+        statusStrip.Items.AddRange([nativeLabel, modelLabel, resultLabel]);
         foreach (var _ in ResultColumns) resultList.Columns.Add("", 80);
         trainingGrid.SelectedObject = trainingParameters;
         searchGrid.SelectedObject = matchingParameters;
@@ -131,10 +129,8 @@ public sealed class MainForm : Form
     {
         if (trainingImage == null) throw new InvalidOperationException(L.T("请先打开训练图像。"));
         var region = selection ?? new Rectangle(Point.Empty, trainingImage.Size);
-        var watch = Stopwatch.StartNew();
         ProcessCoreNative.CreateShapeModelFromArrayCS(Gray(trainingImage, region), ModelName, trainingParameters.ToOptions());
         contour = ProcessCoreNative.GetShapeModelContourCS(ModelName);
-        elapsedMilliseconds = watch.ElapsedMilliseconds;
         contourOffset = region.Location;
         results = [];
         resultContours = [];
@@ -147,10 +143,8 @@ public sealed class MainForm : Form
         if (contour == null) throw new InvalidOperationException(L.T("请先训练模型。"));
         if (searchImage == null) throw new InvalidOperationException(L.T("请先打开搜索图像。"));
         var model = contour;
-        var watch = Stopwatch.StartNew();
         results = ProcessCoreNative.FindShapeModelsFromArrayCS(
             Gray(searchImage, new Rectangle(Point.Empty, searchImage.Size)), ModelName, matchingParameters.ToOptions());
-        elapsedMilliseconds = watch.ElapsedMilliseconds;
         var fine = model.Fine.Select(p => new AffinePoint2D(p.X, p.Y)).ToArray();
         resultContours = results.Select(r => ProcessCoreNative.AffineTransPointsCS(
             ProcessCoreNative.GetShapeMatchTransformCS(r, model.Width, model.Height), fine)).ToArray();
@@ -316,7 +310,6 @@ public sealed class MainForm : Form
         nativeLabel.Text = L.T("原生库：{0}", nativePath);
         modelLabel.Text = contour == null ? L.T("未训练模型") : L.T("模型点数：精细 {0}，粗略 {1}", contour.Fine.Length, contour.Coarse.Length);
         resultLabel.Text = L.T("结果：{0}", results.Length);
-        timeLabel.Text = elapsedMilliseconds == null ? L.T("耗时：-") : L.T("耗时：{0} ms", elapsedMilliseconds);
         resultList.BeginUpdate();
         resultList.Items.Clear();
         for (var i = 0; i < results.Length; i++)
