@@ -1388,7 +1388,7 @@ public static class ProcessCoreNative
     /// <summary>
     /// 由旋转矩阵和平移向量创建齐次变换矩阵。
     /// </summary>
-    /// <param name="rotationMatrix">正交旋转矩阵（float[3] 行优先）。</param>
+    /// <param name="rotationMatrix">正交旋转矩阵（HOM_ROT_AXIS_ANGLE 时为 float[9] 列主序，欧拉角时为 float[3]）。</param>
     /// <param name="translationVector">平移向量（float[3]）。</param>
     /// <param name="rotationFlag">旋转格式标识：同名常量 HOM_ROT_AXIS_ANGLE、HOM_ROT_EULER_XYZ、HOM_ROT_EULER_ZYX。</param>
     /// <returns>齐次矩阵（float[<see cref="HomMat3DSize"/>]）。失败时抛出 <see cref="ProcessCoreException"/>。</returns>
@@ -1396,11 +1396,12 @@ public static class ProcessCoreNative
         float[] rotationMatrix, float[] translationVector, int rotationFlag = HOM_ROT_AXIS_ANGLE)
     {
         if (rotationMatrix == null) throw new ArgumentNullException(nameof(rotationMatrix));
-        // Only a minimum of 3 values is checked here. The meaning and length the native side reads
-        // depend on rotationFlag.
-        if (rotationMatrix.Length < 3)
+        // The meaning and length the native side reads depend on rotationFlag: a 3×3 matrix needs
+        // 9 values, Euler angles 3.
+        int rotationLength = rotationFlag == HOM_ROT_AXIS_ANGLE ? 9 : 3;
+        if (rotationMatrix.Length < rotationLength)
             throw new ArgumentException(
-                $"rotationMatrix 长度至少为 3，实际 {rotationMatrix.Length}", nameof(rotationMatrix));
+                $"rotationMatrix 长度至少为 {rotationLength}，实际 {rotationMatrix.Length}", nameof(rotationMatrix));
         if (translationVector == null) throw new ArgumentNullException(nameof(translationVector));
         if (translationVector.Length < 3)
             throw new ArgumentException(

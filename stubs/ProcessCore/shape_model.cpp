@@ -136,7 +136,7 @@ int Train(const cv::Mat& image, const cv::Mat& mask, const ShapeModelCreateOptio
     model.height = image.rows;
     model.options = o;
     double cx = (image.cols - 1) / 2.0, cy = (image.rows - 1) / 2.0;
-    int maxLevel = o.PyramidLevel < 0 ? kMaxLevels - 1 : o.PyramidLevel;
+    int maxLevel = std::min(o.PyramidLevel < 0 ? kMaxLevels - 1 : o.PyramidLevel, kMaxLevels - 1);
     cv::Mat levelImage = smoothed, levelMask = mask;
     for (int l = 0; l <= maxLevel; l++) {
         if (l > 0) {

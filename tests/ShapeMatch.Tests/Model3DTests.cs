@@ -91,6 +91,8 @@ public class Model3DTests
         ProcessCoreNative.TransformObject3DModelCS("moved", ProcessCoreNative.InvertHomMat3DCS(fromMatrix), "back");
         Assert.Equal(new[] { 1.0, 0, 0 }, ProcessCoreNative.Get3DModelPointsCS("back").Select(v => Math.Round(v, 4) + 0));
         Assert.Equal(-3, Assert.Throws<ProcessCoreException>(() => ProcessCoreNative.CreateHomMat3DCS([2, 0, 0, 0, 1, 0, 0, 0, 1], [0, 0, 0])).ErrorCode);
+        // A matrix needs nine values; three are enough only for the Euler angles.
+        Assert.Throws<ArgumentException>(() => ProcessCoreNative.CreateHomMat3DCS([0, 0, 1], [0, 0, 0]));
     }
 
     [Fact]

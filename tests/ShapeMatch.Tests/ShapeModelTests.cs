@@ -82,6 +82,11 @@ public class ShapeModelTests
         var search = TestImages.Place(Model, TestImages.Pose(49.5, 44.5, 120, 100, 75), 240, 200);
         Assert.Equal(ProcessCoreNative.FindShapeModelsFromArrayCS(search, model, Options()),
             ProcessCoreNative.FindShapeModelsFromArrayCS(search, "read back", Options()));
+        // A pyramid as deep as the image allows still reads back.
+        ProcessCoreNative.CreateShapeModelFromArrayCS(TestImages.Shape(600, 560, 8), "deep",
+            ShapeModelCreateOptions.Default with { PyramidLevel = 6 });
+        ProcessCoreNative.WriteShapeModelCS("deep", path);
+        ProcessCoreNative.ReadShapeModelCS(path, "deep read back");
 
         File.WriteAllBytes(path, File.ReadAllBytes(path).Take(30).ToArray());
         Assert.Equal(-3, Assert.Throws<ProcessCoreException>(() => ProcessCoreNative.ReadShapeModelCS(path, "x")).ErrorCode);
