@@ -82,7 +82,7 @@ public class ShapeModelTests
         var search = TestImages.Place(Model, TestImages.Pose(49.5, 44.5, 120, 100, 75), 240, 200);
         Assert.Equal(ProcessCoreNative.FindShapeModelsFromArrayCS(search, model, Options()),
             ProcessCoreNative.FindShapeModelsFromArrayCS(search, "read back", Options()));
-        // A pyramid as deep as the image allows still reads back.
+        // A top level beyond what a model file holds is kept within it, so the model reads back.
         ProcessCoreNative.CreateShapeModelFromArrayCS(TestImages.Shape(600, 560, 8), "deep",
             ShapeModelCreateOptions.Default with { PyramidLevel = 6 });
         ProcessCoreNative.WriteShapeModelCS("deep", path);
