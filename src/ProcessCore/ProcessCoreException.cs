@@ -31,16 +31,16 @@ public class ProcessCoreException : Exception
                 -5 => "平面拟合参数无效：距离阈值和迭代次数须大于0，ransac_n须至少为3",
                 -6 => "点云为空，无法拟合平面",
                 -7 => "平面拟合失败，未找到内点",
-                _ => String(errorCode)
+                _ => SharedMessage(errorCode)
             },
             "FitPlaneToObject3DModelLeastSquares" => errorCode switch
             {
                 -6 => "点云为空，无法拟合平面",
                 -7 => "平面拟合失败，点数不足或点分布退化",
-                _ => String(errorCode)
+                _ => SharedMessage(errorCode)
             },
             "SelectObject3DModelPoints" when errorCode == -2 => "点筛选轴无效，mode仅支持X、Y或Z",
-            _ => String(errorCode)
+            _ => SharedMessage(errorCode)
         };
 
         var text = $"ProcessCore.{functionName} 调用失败，错误码: {errorCode}，原因: {message}";
@@ -49,7 +49,7 @@ public class ProcessCoreException : Exception
         return string.IsNullOrEmpty(detail) ? text : $"{text} ({detail})";
     }
 
-    private static string String(int errorCode)
+    private static string SharedMessage(int errorCode)
     {
         // Codes absent from the enum land in the default arm instead of throwing, so a newer
         // native library still yields a readable message.
