@@ -625,7 +625,7 @@ public static class ProcessCoreNative
         2 or 3 or 7 => 2,
         4 or 5 => 4,
         6 => 8,
-        _ => throw new ProcessCoreException(nameof(CvDepthToElemSize), -3, $"未知 depth: {depth}")
+        _ => throw new ProcessCoreException(nameof(CvDepthToElemSize), (int)ProcessCoreErrorCode.InvalidArgument, $"未知 depth: {depth}")
     };
 
     /// <summary>
@@ -712,7 +712,7 @@ public static class ProcessCoreNative
         // int.MaxValue cannot be transferred in one buffer.
         if (totalBytes <= 0 || totalBytes > int.MaxValue)
             throw new ProcessCoreException(nameof(GetImageDataCS),
-                -3, $"图像过大: {totalBytes} 字节，超过托管缓冲区支持范围");
+                (int)ProcessCoreErrorCode.InvalidArgument, $"图像过大: {totalBytes} 字节，超过托管缓冲区支持范围");
 
         int bytes = (int)totalBytes;
         byte[] sourceData = new byte[bytes];
@@ -1091,7 +1091,7 @@ public static class ProcessCoreNative
             // model was replaced between the size query and this copy and now has more points. On
             // the third attempt (attempt == 2) any code, including -2, goes to ThrowIfFailed, so
             // the loop never runs more than three native copies.
-            if (result != -2 || attempt == 2)
+            if (result != (int)ProcessCoreErrorCode.BufferTooSmall || attempt == 2)
             {
                 ThrowIfFailed(result, nameof(GetShapeModelContour), $"model={modelName}");
                 // After a successful copy, info carries the counts the native side reports for
@@ -1135,7 +1135,7 @@ public static class ProcessCoreNative
         // -2 with a reported count larger than the buffer means more matches exist than fit. The
         // search is then run once more with a buffer of exactly that count. A -2 without a larger
         // count falls through to ThrowIfFailed unchanged.
-        if (code == -2 && count > buffer.Length)
+        if (code == (int)ProcessCoreErrorCode.BufferTooSmall && count > buffer.Length)
         {
             buffer = new ShapeMatchResult[count];
             code = FindShapeModelsFromArray(
@@ -1422,9 +1422,7 @@ public static class ProcessCoreNative
     public static float[] InvertHomMat3DCS(float[] homMat3D)
     {
         if (homMat3D == null) throw new ArgumentNullException(nameof(homMat3D));
-        // Same minimum as HomMat3DSize, written as a literal. If HomMat3DSize changes, this check
-        // must change with it.
-        if (homMat3D.Length < 7)
+        if (homMat3D.Length < HomMat3DSize)
             throw new ArgumentException(
                 $"homMat3D 长度至少为 {HomMat3DSize}，实际 {homMat3D.Length}", nameof(homMat3D));
         // The inverse is written to a separate array, so the input matrix is left as passed.
@@ -1445,7 +1443,7 @@ public static class ProcessCoreNative
     {
         if (homMat3D == null) throw new ArgumentNullException(nameof(homMat3D));
         // At least seven floats are required, matching HomMat3DSize.
-        if (homMat3D.Length < 7)
+        if (homMat3D.Length < HomMat3DSize)
             throw new ArgumentException(
                 $"homMat3D 长度至少为 {HomMat3DSize}，实际 {homMat3D.Length}", nameof(homMat3D));
         ThrowIfFailed(
