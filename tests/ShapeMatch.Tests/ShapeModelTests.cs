@@ -69,7 +69,7 @@ public class ShapeModelTests
         Assert.Equal(100, contour.Width);
         Assert.NotEmpty(contour.Fine);
         Assert.All(contour.Fine, p => Assert.True(p.X < 50));
-        Assert.True(ProcessCoreNative.GetShapeModelContourCS(Train("whole")).Fine.Any(p => p.X > 60));
+        Assert.Contains(ProcessCoreNative.GetShapeModelContourCS(Train("whole")).Fine, p => p.X > 60);
     }
 
     [Fact]
